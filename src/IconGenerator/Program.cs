@@ -96,6 +96,8 @@ namespace DwgThumbnailHelper
             BinaryReader oBinaryReader = null;
             int nHeaderStartPosition = 0;
             int nBitMapSize = 0;
+            byte nPreviewType = 0;
+            short nBitCount = 0;
             MemoryStream oMemoryStream = new MemoryStream();
             BinaryWriter oBinaryWriter = new BinaryWriter(oMemoryStream);
             Image oImage = null;
@@ -105,13 +107,20 @@ namespace DwgThumbnailHelper
             oFileStream.Seek(0x0D, SeekOrigin.Begin);
             nThumbnailPosition = oBinaryReader.ReadInt32();
             oFileStream.Seek(nThumbnailPosition + 30, SeekOrigin.Begin);
-            oBinaryReader.ReadByte();
+            nPreviewType = oBinaryReader.ReadByte();
             nHeaderStartPosition = oBinaryReader.ReadInt32();
             nBitMapSize = oBinaryReader.ReadInt32();
             oFileStream.Seek(nHeaderStartPosition + 14, SeekOrigin.Begin);
-            oBinaryReader.ReadInt16();
+            nBitCount = oBinaryReader.ReadInt16();
             oFileStream.Seek(nHeaderStartPosition, SeekOrigin.Begin);
             byte[] b = oBinaryReader.ReadBytes(nBitMapSize);
+            if (nPreviewType == 2)
+            {
+                oBinaryWriter.Write((short)0x4D42);
+                oBinaryWriter.Write(14 + nBitMapSize);
+                oBinaryWriter.Write(0);
+                oBinaryWriter.Write(14 + 40 + (nBitCount <= 8 ? 4 << nBitCount : 0));
+            }
             oBinaryWriter.Write(b);
             oBinaryReader.Close();
             oFileStream.Close();

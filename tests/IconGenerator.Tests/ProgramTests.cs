@@ -58,6 +58,7 @@ namespace IconGenerator.Tests
 
         [Theory]
         [InlineData(6)]
+        [InlineData(2)]
         public void WritesThePreviewAsBmp(byte type)
         {
             var drawing = Drawing();
