@@ -113,7 +113,7 @@ namespace DwgThumbnailHelper
             oFileStream.Seek(nHeaderStartPosition + 14, SeekOrigin.Begin);
             nBitCount = oBinaryReader.ReadInt16();
             oFileStream.Seek(nHeaderStartPosition, SeekOrigin.Begin);
-            byte[] b = oBinaryReader.ReadBytes(nBitMapSize);
+            byte[] oPreviewBytes = oBinaryReader.ReadBytes(nBitMapSize);
             if (nPreviewType == 2)
             {
                 oBinaryWriter.Write((short)0x4D42);
@@ -121,7 +121,7 @@ namespace DwgThumbnailHelper
                 oBinaryWriter.Write(0);
                 oBinaryWriter.Write(14 + 40 + (nBitCount <= 8 ? 4 << nBitCount : 0));
             }
-            oBinaryWriter.Write(b);
+            oBinaryWriter.Write(oPreviewBytes);
             oBinaryReader.Close();
             oFileStream.Close();
             oMemoryStream.Seek(0, SeekOrigin.Begin);
